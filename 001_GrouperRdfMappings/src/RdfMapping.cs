@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using GrouperCSharpAPI.PluginManager;
+using PluginElement = GrouperCSharpAPI.PluginManager.PluginElement;
 using Modes = GrouperRdfMappings.PluginLoader.Modes;
 using Field = GrouperRdfMappings.PluginLoader.Field;
 using RdfMappingLoader = GrouperRdfMappings.PluginLoader.RdfMappingLoader;
