@@ -15,6 +15,12 @@ namespace GrouperTests
 
         public readonly PluginManager Manager = new PluginManager();
 
+        /// <summary>A fresh empty folder under the system temp folder.</summary>
+        public static string TempDir()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        }
+
         public LoadedPlugins()
         {
             if (!Manager.Initialise(PluginDir, DataDir))
