@@ -6,9 +6,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Dynamic;
 using GrouperRdfMappings.PluginLoader;
-using GrouperCSharpAPI.GrouperFolder;
-using GrouperCSharpAPI.GrouperGroup;
-using GrouperCSharpAPI.GrouperGroup.Assigns;
 using System.IO;
 using GrouperCSharpAPI.DataFileReader;
 using System.Threading;
@@ -513,7 +510,7 @@ namespace GrouperBatchApi
 
         /// <summary>
         /// Temporary-file lines are parsed as sort items, and their trailing row-number field is
-        /// dropped from data. The rest is written to the output.
+        /// dropped from data and kept as the item's row. The rest is written to the output.
         /// </summary>
         private Sorting GetNextMergeItem(StreamReader sr)
         {
@@ -524,6 +521,7 @@ namespace GrouperBatchApi
                 string[] sy = new string[sx.Length - 1];
                 Array.Copy(sx, sy, sx.Length - 1);
                 s.data = String.Join(",", sy);
+                s.row = long.Parse(sx[sx.Length - 1]);
             }
 
             return s;

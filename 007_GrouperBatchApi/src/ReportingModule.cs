@@ -15,7 +15,7 @@ namespace GrouperBatchApi
     {
         ReportsSchema _reportSchema;
         Reports _pluginReports;
-        List<StreamWriter> files = null;
+        List<StreamWriter> files = new List<StreamWriter>();
 
         Schema _schema;
         Dictionary<string, string> _episodeFieldNames;
