@@ -16,7 +16,7 @@ using GrouperSchemaReader.SpellEpisode;
 using Microsoft.Win32;
 using SharedGUIResources.Controllers;
 using SharedGUIResources.Resources.Localisation;
-using SharedGUIResources.Tools.InputDataFileViewer;
+using static SharedGUIResources.Tools.InputDataFileViewer;
 using SharedGUIResources.Viewmodels;
 using ViewerGUI.Controller;
 using ViewerGUI.Properties;

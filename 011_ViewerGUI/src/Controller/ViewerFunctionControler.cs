@@ -203,7 +203,7 @@ namespace ViewerGUI.Controller
 				if (_reader.SetFile(value.FilePath, false, _model.Session.RestoreFilters))
 				{
 				    // Setting the correct states for the selected file
-					_model.Pagination.Navigate(PageNavigationOperation.FirstPage);
+					_model.Pagination.Navigate(PageNavigationOperation.First);
 					// Navigation happens before the record count and page size are set; page size
 					// is always reset to 100 for a new file.
 					_model.Pagination.TotalRecords = _reader.LineCount();

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using SharedGUIResources.Resources.Localisation;
-using SharedGUIResources.Tools.InputDataFileViewer;
+using static SharedGUIResources.Tools.InputDataFileViewer;
 using SharedGUIResources.Viewmodels;
 
 namespace ViewerGUI.Viewmodels
