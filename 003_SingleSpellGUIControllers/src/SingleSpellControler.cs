@@ -18,6 +18,7 @@ using GrouperRdfMappings.PluginLoader;
 using GrouperSchemaReader;
 using GrouperSchemaReader.Models;
 using GrouperSchemaReader.SpellEpisode;
+using Schema = GrouperSchemaReader.SpellEpisode.Schema;
 using Newtonsoft.Json.Linq;
 using SharedGUIResources.Controllers;
 using SharedGUIResources.Resources.Localisation;
@@ -237,7 +238,7 @@ namespace SingleSpellGUI.Controllers
             foreach (var field in _model.Session.CurrentEpisode.InputFields)
             {
                 GrouperFieldDefinition fieldDefinitionFromSchema;
-                if (field.Section == FieldOwner.episode)
+                if (field.Section == FieldOwner.Episode)
                 {
                     fieldDefinitionFromSchema = _pluginSchema[_model.Session.CurrentDatabase.Plugin].Algorithms[_model.Session.CurrentDatabase.Algorithm].InputEpisodeFields.FirstOrDefault(t => t.Name == field.FieldName);
                 }
@@ -261,7 +262,7 @@ namespace SingleSpellGUI.Controllers
                 }
                 else
                 {
-                    if (field.FieldName=="Id" && field.Section == FieldOwner.episode)
+                    if (field.FieldName=="Id" && field.Section == FieldOwner.Episode)
                     {
                         field.Value = _model.Session.CurrentEpisode.EpisodeOrder.ToString();
                     }else
@@ -716,7 +717,7 @@ namespace SingleSpellGUI.Controllers
         {
             Field mappingFieldDefinition =
                 _mapping.ResolveToRdfField(currentDatabaseVm.Plugin, currentDatabaseVm.Algorithm, 
-                field.Owner.ToString().ToLower(), field.Direction == FieldDirection.input, 
+                field.Owner.ToString().ToLower(), field.Direction == FieldDirection.Input, 
                 field.Name);
             if (mappingFieldDefinition != null && mappingFieldDefinition.rdfIgnore)
             {
@@ -726,7 +727,7 @@ namespace SingleSpellGUI.Controllers
             // slots by default. With an RDF loaded, the slot count is the highest number read from
             // RDF columns starting with the mapping name, and at least 1; for example, columns
             // numbered 1 to 12 give 12 slots.
-            if (field.Type == "stringarray" && field.Direction == FieldDirection.input)
+            if (field.Type == "stringarray" && field.Direction == FieldDirection.Input)
             {
                 int maxIndex = mappingFieldDefinition != null && mappingFieldDefinition.array != null ? mappingFieldDefinition.array.defaultSize : 10;
                 if (_model.Session.CurrentRdfFields.Any() && mappingFieldDefinition != null)
@@ -988,7 +989,7 @@ namespace SingleSpellGUI.Controllers
                             errorStringBuilder.Append(@"{""Field"": """ + field.FieldName + @""",""Message"": ");
                             errorStringBuilder.Append(@"""is blank""");
                             errorStringBuilder.Append(@",""Value"": """",""Index"": """",""Section"":");
-                            if (field.Section == FieldOwner.episode)
+                            if (field.Section == FieldOwner.Episode)
                                 errorStringBuilder.Append(@"""episode""}");
                             else
                                 errorStringBuilder.Append(@"""spell""}");
@@ -1000,7 +1001,7 @@ namespace SingleSpellGUI.Controllers
                             errorStringBuilder.Append(@"{""Field"": """ + field.FieldName + @""",""Message"": ");
                             errorStringBuilder.Append(@"""is inconsistent""");
                             errorStringBuilder.Append(@",""Value"": """",""Index"": """",""Section"":");
-                            if (field.Section == FieldOwner.episode)
+                            if (field.Section == FieldOwner.Episode)
                                 errorStringBuilder.Append(@"""episode""}");
                             else
                                 errorStringBuilder.Append(@"""spell""}");
@@ -1158,7 +1159,7 @@ namespace SingleSpellGUI.Controllers
                                 int i=-1;
                                 var indexSpecified = error["Index"] != null && int.TryParse(error["Index"].ToString(), out i);
                                 foreach (var item in
-                                    inputFields.Where(item => item.FieldName == f && item.Section == FieldOwner.episode))
+                                    inputFields.Where(item => item.FieldName == f && item.Section == FieldOwner.Episode))
                                 {
                                     if (!indexSpecified || item.Index == i)
                                     {
@@ -1441,7 +1442,7 @@ namespace SingleSpellGUI.Controllers
                 {
                     var newField = new SingleSpellFieldVM(field) {HasError=false, HasWarning=false};
 
-                    if (newField.Section == FieldOwner.spell)
+                    if (newField.Section == FieldOwner.Spell)
                     {
                         foreach (var fieldDefinition in _pluginSchema[_model.Session.CurrentDatabase.Plugin].Algorithms[_model.Session.CurrentDatabase.Algorithm].InputSpellFields)
                         {
@@ -1483,7 +1484,7 @@ namespace SingleSpellGUI.Controllers
                             }
                         }
                     }
-                    else if(newField.Section == FieldOwner.episode)
+                    else if(newField.Section == FieldOwner.Episode)
                     {
                         if (newField.FieldName == "Id")
                         {
