@@ -23,7 +23,7 @@ namespace GrouperTests
             var spell = schemas["DEMO"].Algorithms["SPELL"];
             Assert.Single(schemas);
             Assert.IsNotType<TariffAlgorithmSchema>(spell);
-            Assert.Equal(new[] { "Id", "Provider" }, spell.InputSpellFields.Select(f => f.Name));
+            Assert.Equal(new[] { "Id" }, spell.InputSpellFields.Select(f => f.Name));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using GrouperRdfMappings;
 using GrouperSchemaReader.Models;
 using Newtonsoft.Json.Linq;
 using SingleSpellGUI.Services;
@@ -24,23 +25,22 @@ namespace GrouperTests
         }
 
         /// <summary>An episode laid out as the screen builds it, sharing the spell Id.</summary>
-        private static SingleEpisodeVM Episode(SingleSpellFieldVM spellId, string id, string age, string diagnosis)
+        private static SingleEpisodeVM Episode(SingleSpellFieldVM spellId, string id, string provider, string age, string diagnosis)
         {
             var episode = new SingleEpisodeVM(null);
-            foreach (var field in new[] { spellId, Field("Id", id), Field("Age", age), Field("Diagnosis", diagnosis, index: 0),
+            foreach (var field in new[] { spellId, Field("Provider", provider), Field("Id", id), Field("Age", age), Field("Diagnosis", diagnosis, index: 0),
                          Field("Diagnosis", "B20", index: 1), Field("Procedure", "", index: 0) })
                 episode.InputFields.Add(field);
             return episode;
         }
 
         [Fact]
-        public void PayloadIsGroupedByTheModule()
+        public void PayloadIsGroupedByTheModuleWithTheProviderInEachEpisode()
         {
             var spellId = Field("Id", "7", FieldOwner.Spell);
-            var spell = new[] { spellId, Field("Provider", "RX1", FieldOwner.Spell) };
-            var episodes = new[] { Episode(spellId, "1", "", "C001"), Episode(spellId, "2", "40", "A011") };
+            var episodes = new[] { Episode(spellId, "1", "RX1", "", "C001"), Episode(spellId, "2", "RX1", "40", "A011"), Episode(spellId, "3", "", "40", "B20") };
 
-            var payload = SpellToPayload.Create("SPELL", spell, episodes);
+            var payload = SpellToPayload.Create("SPELL", new[] { spellId }, episodes);
             var output = new StringBuilder(1024);
             Assert.Equal(0, _plugins.Manager.GetPlugin("DEMO", 1).Group(0, payload, output));
 
@@ -48,9 +48,21 @@ namespace GrouperTests
             Assert.Equal("7", (string)JObject.Parse(payload)["Spell"]["Id"]);
             Assert.False((bool)reply["Success"]);
             Assert.Equal("A01Z", (string)reply["HRG"]);
-            Assert.Equal(new[] { "1", "2" }, reply["Episodes"].Select(t => (string)t["Id"]));
-            Assert.Equal(new[] { "UZ01Z", "A01Z" }, reply["Episodes"].Select(t => (string)t["HRG"]));
+            Assert.Equal(new[] { "1", "2", "3" }, reply["Episodes"].Select(t => (string)t["Id"]));
+            Assert.Equal(new[] { "UZ01Z", "A01Z", "UZ01Z" }, reply["Episodes"].Select(t => (string)t["HRG"]));
             Assert.Equal("Age", (string)reply["Episodes"][0]["Errors"].Single()["Field"]);
+            Assert.Equal("Provider", (string)reply["Episodes"][2]["Errors"].Single()["Field"]);
+        }
+
+        [Fact]
+        public void MappingFieldWithoutValueIsBlankNotNull()
+        {
+            // Built as the screen builds a non-algorithm field (NOTES), whose mapping gives no value;
+            // clearing and the HTML export read its value as a string.
+            var mapping = new RdfMapping(_plugins.Manager.ListPlugins(), LoadedPlugins.DataDir);
+            var extra = mapping.GetNonAlgorithmFields("DEMO", "SPELL").Single();
+            var notes = new SingleSpellFieldVM { RdfName = extra.name, FieldName = extra.name, Value = extra.value, ForceCopy = true };
+            Assert.Equal("", notes.Value);
         }
 
         private static UndoHistory Wired(int limit, List<string> actions, params SingleSpellFieldVM[] fields)

@@ -84,9 +84,10 @@ namespace SingleSpellGUI
             if (dialog.ShowDialog() == true) _controller.SetRdf(dialog.FileName);
         }
 
+        /// <summary>Shows the chosen episode; a list left with no selection changes nothing.</summary>
         private void Episodes_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            _model.Session.CurrentEpisodeIndex = Episodes.SelectedIndex + 1;
+            if (Episodes.SelectedIndex >= 0) _model.Session.CurrentEpisodeIndex = Episodes.SelectedIndex + 1;
         }
 
         private void AddEpisode_Click(object sender, RoutedEventArgs e)

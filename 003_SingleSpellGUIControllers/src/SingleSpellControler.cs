@@ -1583,9 +1583,9 @@ namespace SingleSpellGUI.Controllers
                 {
                     subProcess.IsSelected = false;
                     _model.Session.SubProcesses.Remove(subProcess);
-                    // The 1-based current index is clamped so it never points past the last
-                    // episode.
-                    _model.Session.CurrentEpisodeIndex = Math.Min(_model.Session.CurrentEpisodeIndex,_model.Session.SubProcesses.Count);
+                    // The episode now at the removed one's 1-based position is shown, clamped so
+                    // it never points past the last episode.
+                    _model.Session.CurrentEpisodeIndex = Math.Min(((SingleEpisodeVM) subProcess).EpisodeOrder,_model.Session.SubProcesses.Count);
                     // Episodes after the removed one are renumbered from its old position.
                     // Example: removing order 2 of 4 turns orders 3 and 4 into 2 and 3.
                     for (var subProcessIndex = ((SingleEpisodeVM) subProcess).EpisodeOrder - 1;

@@ -81,14 +81,15 @@ namespace SingleSpellGUI.Viewmodels
             }
         }
 
+        /// <summary>Never null: a null set becomes "".</summary>
         public string Value
         {
             get { return _value; }
             set
             {
                 var old = _value;
-                _value = value;
-                NotifyChanged("Value", old, value);
+                _value = value ?? "";
+                NotifyChanged("Value", old, _value);
             }
         }
 
