@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -114,6 +115,33 @@ namespace GrouperTests
             Assert.True(reader.SetFile(path, false, restored));
             Assert.Equal(9, reader.LineCount());
             Assert.Equal("PRO", reader.GetHeader()[0]);
+        }
+
+        [Fact]
+        public void NewSessionReadsTheFileByTheSavedHeaderChoice()
+        {
+            var path = WriteFile(2);
+            // ViewerGUI's saved settings (its Settings class is internal).
+            var settings = (ApplicationSettingsBase)typeof(ViewerSessionVM).Assembly.GetType("ViewerGUI.Properties.Settings").GetProperty("Default").GetValue(null);
+            var saved = settings["UseHeader"];
+            try
+            {
+                foreach (var useHeader in new[] { false, true })
+                {
+                    settings["UseHeader"] = useHeader;
+                    // The page's controller hands the new session's choice to its reader.
+                    var reader = new InputDataFileViewer();
+                    reader.UseHeaders(new ViewerSessionVM().UseFileHeader);
+                    Assert.True(reader.SetFile(path, false, null));
+                    List<InputFileLineVM> page;
+                    Assert.True(reader.FillBuffer(out page, 1, 0));
+                    Assert.Equal(useHeader ? "P1" : "PRO", page.Single().Columns[0]);
+                }
+            }
+            finally
+            {
+                settings["UseHeader"] = saved;
+            }
         }
 
         private static InputDataFileViewer.ColumnFilter Filter(int column, string wildcard)

@@ -1,8 +1,11 @@
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Navigation;
+using System.Windows.Threading;
 using About.Controller;
 using GrouperAutocomplete;
 using GrouperCSharpAPI;
@@ -83,6 +86,25 @@ namespace GUIShell
             var session = SessionList.SelectedItem as BaseProcessVM;
             PageFrame.Content = session != null ? _owners[session].SwitchTo(session, null, _current) : null;
             _current = session;
+        }
+
+        /// <summary>
+        /// The frame keeps no history, so no earlier page (of a closed session too) comes back.
+        /// </summary>
+        private void PageFrame_Navigated(object sender, NavigationEventArgs e)
+        {
+            while (PageFrame.RemoveBackEntry() != null) { }
+        }
+
+        /// <summary>
+        /// Leaves the shown page before the window closes, and lets that through before shutdown
+        /// begins, so the page's own saving on leaving (or unloading) runs.
+        /// </summary>
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            PageFrame.Content = null;
+            Dispatcher.Invoke(() => { }, DispatcherPriority.Background);
+            base.OnClosing(e);
         }
 
         public void CreateNewProcess(string processName, string filePath)

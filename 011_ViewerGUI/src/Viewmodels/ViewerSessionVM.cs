@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using SharedGUIResources.Resources.Localisation;
 using static SharedGUIResources.Tools.InputDataFileViewer;
 using SharedGUIResources.Viewmodels;
+using ViewerGUI.Properties;
 
 namespace ViewerGUI.Viewmodels
 {
@@ -21,9 +22,10 @@ namespace ViewerGUI.Viewmodels
         /// </summary>
         private TrulyObservableCollection<RdfFieldDefinition> _rdfFieldMapping = new TrulyObservableCollection<RdfFieldDefinition>();
         /// <summary>
-        /// Defaults to true, so file header values are shown under column names.
+        /// Starts from the saved choice (true unless changed), so file header values are shown
+        /// under column names.
         /// </summary>
-        private bool _useFileHeader = true;
+        private bool _useFileHeader = Settings.Default.UseHeader;
 
         public ViewerSessionVM()
         {
