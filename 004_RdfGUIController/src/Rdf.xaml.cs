@@ -62,7 +62,8 @@ namespace RdfGUI {
 		/// <summary>
 		/// A session with no file takes the picked database's fields, numbered from 1 in mapping
 		/// order as the viewer numbers them: rdfIgnore fields are left out and an array field gives
-		/// defaultSize fields named through its format.
+		/// defaultSize fields named through its format. An opened file gets each required field it
+		/// lacks appended, with a blank column (-1) for the user to give.
 		/// </summary>
 		private void Database_SelectionChanged(object sender, SelectionChangedEventArgs e) {
 			var database = DatabaseBox.SelectedItem as DatabaseVM;
@@ -82,6 +83,10 @@ namespace RdfGUI {
 						_session.Fields.Add(new RdfFieldDefinition { FieldName = f.name, FieldNumber = ++i });
 					}
 				}
+			} else if (database != null) {
+				foreach (var name in MissingRequiredFields(database).ToList()) {
+					_session.Fields.Add(new RdfFieldDefinition { FieldName = name, FieldNumber = -1 });
+				}
 			}
 
 			ShowValidity();
@@ -91,6 +96,12 @@ namespace RdfGUI {
 		/// A required field counts as present as RdfMapping.IsRdfValidForAlgorithm counts it: by its
 		/// name, or for an array field by its "_01" name.
 		/// </summary>
+		private IEnumerable<string> MissingRequiredFields(DatabaseVM database) {
+			var names = _session.Fields.Select(t => t.FieldName).ToList();
+			return _mapping.GetRequiredFields(database.Plugin, database.Algorithm).Where(t => !t.rdfIgnore)
+				.Select(t => t.array == null ? t.name : t.name + "_01").Where(t => !names.Contains(t));
+		}
+
 		private void ShowValidity() {
 			var database = _session.CurrentDatabase;
 			if (database == null) {
@@ -98,12 +109,9 @@ namespace RdfGUI {
 				return;
 			}
 
-			var names = _session.Fields.Select(t => t.FieldName).ToList();
-			var missing = _mapping.GetRequiredFields(database.Plugin, database.Algorithm).Where(t => !t.rdfIgnore)
-				.Select(t => t.array == null ? t.name : t.name + "_01").Where(t => !names.Contains(t));
-			Status.Text = _mapping.IsRdfValidForAlgorithm(names, database.Plugin, database.Algorithm)
+			Status.Text = _mapping.IsRdfValidForAlgorithm(_session.Fields.Select(t => t.FieldName).ToList(), database.Plugin, database.Algorithm)
 				? Strings.Rdf_ValidForDatabase
-				: string.Format("{0}: {1}", Strings.Rdf_MissingRequiredFields, string.Join(", ", missing));
+				: string.Format("{0}: {1}", Strings.Rdf_MissingRequiredFields, string.Join(", ", MissingRequiredFields(database)));
 		}
 
 		/// <summary>

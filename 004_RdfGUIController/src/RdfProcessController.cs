@@ -66,6 +66,7 @@ namespace RdfGUI.Controller {
             }
 
 			FileHistory.AddOrUpdateHistory(Properties.Settings.Default.RDF_History, filePath);
+			Properties.Settings.Default.Save();
 
 			_model.Add(rsvm);
 			return rsvm;
