@@ -1,7 +1,8 @@
 /* Plain stand-in for a native logic module (the grouper that PluginManager loads), built as
  * Plugins/DEMO_x64.dll. It speaks the JSON protocol and groups from the payload alone: an episode
  * with a blank required input field gets errors and HRG "UZ01Z", any other episode the first three
- * characters of its first Diagnosis followed by "Z". It holds no real grouping logic. */
+ * characters of its first Diagnosis followed by "Z"; a blank required spell field is an error of
+ * the spell. It holds no real grouping logic. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -71,15 +72,37 @@ static int IsBlank(const cJSON *value)
     return !cJSON_IsString(value) || value->valuestring[0] == '\0';
 }
 
-static void AddError(cJSON *errors, const char *field, const char *index)
+static void AddError(cJSON *errors, const char *field, const char *index, const char *section)
 {
     cJSON *error = cJSON_CreateObject();
     cJSON_AddStringToObject(error, "Field", field);
     cJSON_AddStringToObject(error, "Message", "is blank");
     cJSON_AddStringToObject(error, "Value", "");
     cJSON_AddStringToObject(error, "Index", index);
-    cJSON_AddStringToObject(error, "Section", "episode");
+    cJSON_AddStringToObject(error, "Section", section);
     cJSON_AddItemToArray(errors, error);
+}
+
+/* Adds an error for each required field of the schema's list that is blank in values (an array
+ * field by its first slot). */
+static void CheckRequired(cJSON *fields, cJSON *values, cJSON *errors, const char *section)
+{
+    cJSON *field;
+    cJSON_ArrayForEach(field, fields)
+    {
+        const char *name = cJSON_GetStringValue(cJSON_GetObjectItem(field, "Name"));
+        const char *type = cJSON_GetStringValue(cJSON_GetObjectItem(field, "Type"));
+        cJSON *value = cJSON_GetObjectItem(values, name);
+        if (!cJSON_IsTrue(cJSON_GetObjectItem(field, "required")))
+            continue;
+        if (cJSON_IsArray(value) || (type != NULL && strcmp(type, "stringarray") == 0))
+        {
+            if (IsBlank(cJSON_GetArrayItem(value, 0)))
+                AddError(errors, name, "0", section);
+        }
+        else if (IsBlank(value))
+            AddError(errors, name, "", section);
+    }
 }
 
 int CS_Process(int versionMnr, const char *payload, char *out, int size)
@@ -94,29 +117,17 @@ int CS_Process(int versionMnr, const char *payload, char *out, int size)
     char *text;
     int length;
 
+    CheckRequired(cJSON_GetObjectItem(mode, "InputSpellFields"), cJSON_GetObjectItem(input, "Spell"), spellErrors, "spell");
+
     cJSON_ArrayForEach(episode, cJSON_GetObjectItem(input, "Episodes"))
     {
         cJSON *result = cJSON_CreateObject();
         cJSON *errors = cJSON_CreateArray();
-        cJSON *field, *error;
+        cJSON *error;
         cJSON *diagnosis = cJSON_GetArrayItem(cJSON_GetObjectItem(episode, "Diagnosis"), 0);
         char hrg[8] = "UZ01Z";
 
-        cJSON_ArrayForEach(field, cJSON_GetObjectItem(mode, "InputEpisodeFields"))
-        {
-            const char *name = cJSON_GetStringValue(cJSON_GetObjectItem(field, "Name"));
-            const char *type = cJSON_GetStringValue(cJSON_GetObjectItem(field, "Type"));
-            cJSON *value = cJSON_GetObjectItem(episode, name);
-            if (!cJSON_IsTrue(cJSON_GetObjectItem(field, "required")))
-                continue;
-            if (cJSON_IsArray(value) || (type != NULL && strcmp(type, "stringarray") == 0))
-            {
-                if (IsBlank(cJSON_GetArrayItem(value, 0)))
-                    AddError(errors, name, "0");
-            }
-            else if (IsBlank(value))
-                AddError(errors, name, "");
-        }
+        CheckRequired(cJSON_GetObjectItem(mode, "InputEpisodeFields"), episode, errors, "episode");
 
         if (cJSON_GetArraySize(errors) == 0 && !IsBlank(diagnosis))
             snprintf(hrg, sizeof(hrg), "%.3sZ", diagnosis->valuestring);

@@ -129,6 +129,22 @@ namespace GrouperTests
         }
 
         [Fact]
+        public void SecondRunSortsByItsOwnRecordDefinitionsColumns()
+        {
+            var bp = new BatchProcessor();
+            bp.setPluginManager(_plugins.Manager, LoadedPlugins.DataDir);
+            string output = Path.Combine(_dir, "out.csv");
+            Assert.True(bp.setInputFile(Write("in.csv", Input), true) && bp.setRecordDefinitionFile(Write("in.rdf", Rdf)) && bp.setOutputFile(output, true) && bp.setLogic("SPELL"));
+            Assert.False(bp.Process());
+
+            // SPELL moves to column 3, where the first run read EPIORDER's column for it.
+            Assert.True(bp.setInputFile(Write("in2.csv", "PROCODET,EPIORDER,SPELL,AGE,DIAG_01\nRX1,1,S2,61,B20\nRX1,2,S1,45,A01.1\n"), true)
+                && bp.setRecordDefinitionFile(Write("in2.rdf", "PROCODET,Provider,1\nEPIORDER,Order,2\nSPELL,Spell,3\nAGE,Age,4\nDIAG_01,Diagnosis,5,,,,.\n")) && bp.setLogic("SPELL"));
+            Assert.False(bp.Process());
+            Assert.Equal("RX1,2,S1,45,A011,1", File.ReadLines(Path.Combine(_dir, "out_Sorted.csv")).ElementAt(1));
+        }
+
+        [Fact]
         public void DatabaseVersionsComeFromEachPluginsDataFolder()
         {
             var manager = new DatabaseVersionManager(new[] { "DEMO", "NONE" }, LoadedPlugins.DataDir);

@@ -61,7 +61,7 @@ namespace GrouperTests
         {
             var (exit, output) = Run("-i {dir}/in.csv -d {dir}/in.rdf -o {dir}/out.csv -h -v");
             Assert.Equal(7, exit);
-            foreach (string line in new[] { "Sort - Split records:3 total:4", "Sort - Merge records:3 total:4", "Sort Elapsed time", "Could not find report configuration file", "Report definitions of DEMO SPELL could not be loaded.", "Processing failed." })
+            foreach (string line in new[] { "Sort - Split records:3 total:3", "Sort - Merge records:3 total:3", "Sort Elapsed time", "Could not find report configuration file", "Report definitions of DEMO SPELL could not be loaded.", "Processing failed." })
                 Assert.Contains(line, output);
             Assert.Equal(new[] { "PROCODET,SPELL,EPIORDER,AGE,DIAG_01,DIAG_02,RowNo", "RX1,S1,1,45,A011,B20,1", "RX1,S2,1,61,B20,,2", "RX1,S2,2,61,C341,,3" },
                 File.ReadAllLines(Path.Combine(_dir, "out_Sorted.csv")));

@@ -24,7 +24,7 @@ namespace GrouperTests
             Assert.Equal("JSON", plugin.Protocol);
             var grouper = _manager.GetPlugin("DEMO", plugin.VersionMajor);
             var output = new StringBuilder(1024);
-            Assert.Equal(0, grouper.Group(0, @"{""Algorithm"":""SPELL"",""Episodes"":[{""Id"":""1"",""Provider"":""RX1"",""Age"":""40"",""Diagnosis"":[""A011""]}]}", output));
+            Assert.Equal(0, grouper.Group(0, @"{""Algorithm"":""SPELL"",""Spell"":{""Id"":""1""},""Episodes"":[{""Id"":""1"",""Provider"":""RX1"",""Age"":""40"",""Diagnosis"":[""A011""]}]}", output));
             Assert.Contains(@"""HRG"":""A01Z""", output.ToString());
         }
 
@@ -77,7 +77,7 @@ namespace GrouperTests
             Assert.False(grouper.GetSchema(new StringBuilder(1024)));
 
             var episodes = Enumerable.Range(1, 40).Select(i => @"{""Id"":""" + i + @""",""Provider"":""RX1"",""Age"":""40"",""Diagnosis"":[""B20""]}");
-            var payload = @"{""Algorithm"":""SPELL"",""Episodes"":[" + string.Join(",", episodes) + "]}";
+            var payload = @"{""Algorithm"":""SPELL"",""Spell"":{""Id"":""1""},""Episodes"":[" + string.Join(",", episodes) + "]}";
             var capacity = grouper.Group(0, payload, new StringBuilder(1024));
             Assert.True(capacity > 1024);
             var output = new StringBuilder(capacity);

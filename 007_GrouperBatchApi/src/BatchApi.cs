@@ -145,12 +145,11 @@ namespace GrouperBatchApi
             try
             {
                 // This count includes the header line, so it is decremented below when hasheader
-                // is set. It is also the progress total for both phases.
+                // is set. What is left then is the progress total for both phases.
                 inputRecords = GetNumInputRecords(input);
                 Total = inputRecords;
 
                 _argsP.JobName = "Sort - Split";
-                _argsP.Total = Total;
 
                 if (inputRecords > 0)
                 {
@@ -190,6 +189,7 @@ namespace GrouperBatchApi
                                 inputRecords--;
                             }
 
+                            _argsP.Total = inputRecords;
                             retVal = Merge(sr, sw2);
                         }
                     }

@@ -181,7 +181,9 @@ namespace GrouperBatchApi
             Stopwatch watch = Stopwatch.StartNew();
             bool sort = _scheme.sortkey != null;
             string sorted = sort ? Path.Combine(Path.GetDirectoryName(_output), Path.GetFileNameWithoutExtension(_output) + "_Sorted.csv") : _input;
-            if (sort && !new MergeSort(_rdf).Sort(_input, sorted, _inputHeader, SortChunkSize, _scheme.sortkey, _rdf, ProgressEvent, ct, false))
+            // MergeSort stores each key's column in the keys, so each run hands it keys of its own.
+            SortKey[] sortKeys = sort ? _scheme.sortkey.Select(k => new SortKey { name = k.name, type = k.type, order = k.order, column = k.column, payload = k.payload, nonblank = k.nonblank }).ToArray() : null;
+            if (sort && !new MergeSort(_rdf).Sort(_input, sorted, _inputHeader, SortChunkSize, sortKeys, _rdf, ProgressEvent, ct, false))
                 return Fail("Sorting {0} failed.", _input);
             Timed("Sort", watch);
 
@@ -244,10 +246,12 @@ namespace GrouperBatchApi
                             reports.Cancel();
                             return Fail("Processing was cancelled.");
                         }
-                        // Consecutive records whose payload sort keys agree are one spell.
+                        // Consecutive records whose payload sort keys agree are one spell; a record
+                        // with a blank nonblank payload key is a spell of its own.
                         string[] record = CsvReader.SplitText(line).ToArray();
                         List<SortItem> keys = Keys(record);
-                        if (pay.payloads.Count > 0 && (keys.Count == 0 || keys.Where((k, i) => k.CompareTo(pay.sortkey[i]) != 0).Any()))
+                        bool alone = _scheme.sortkey != null && _scheme.sortkey.Any(k => k.payload && k.nonblank && String.IsNullOrWhiteSpace(Column(record, k.name)));
+                        if (pay.payloads.Count > 0 && (keys.Count == 0 || alone || keys.Where((k, i) => k.CompareTo(pay.sortkey[i]) != 0).Any()))
                             Group();
                         if (pay.payloads.Count == 0)
                         {

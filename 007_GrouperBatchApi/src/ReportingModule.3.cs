@@ -58,20 +58,20 @@ namespace GrouperBatchApi
                             else if (field.source != "rdfconditional" || rdf.GetColumnFromName(field.name) <= 0)
                                 Append(builder, new[] { Text(Element(Lookup(field, reply, episode), j)) });
                         }
-                        files[f].WriteLine(builder.ToString());
+                        // Each value came with its comma; the row drops the first one.
+                        files[f].WriteLine(builder.Length > 0 ? builder.ToString(1, builder.Length - 1) : "");
                     }
                 }
             }
         }
 
+        /// <summary>
+        /// Appends each value preceded by its comma, blank or not, so a row keeps its columns.
+        /// </summary>
         private static void Append(StringBuilder builder, IEnumerable<string> values)
         {
             foreach (string value in values)
-            {
-                if (builder.Length > 0)
-                    builder.Append(",");
-                builder.Append(value);
-            }
+                builder.Append(",").Append(value);
         }
 
         /// <summary>
@@ -157,8 +157,9 @@ namespace GrouperBatchApi
         }
 
         /// <summary>
-        /// Writes a "header,value" line for each visible field of a summary report; the value is
-        /// the Summary argument the field names, or a placeholder's own value.
+        /// Writes one row of a summary report's visible fields, in the order of the header row that
+        /// Headers writes; a value is the Summary argument the field names, or a placeholder's own
+        /// value.
         /// </summary>
         private void ReportSummaryFields(ReportFile rFile, StringBuilder sb, StreamWriter sw, string BatchVersion, string DBVersion, long episodesProcessed, long episodesErrored, long payloadsProcessed, long payloadsErrored, DateTime BatchEndTime, DateTime BatchStartTime, string inputFile, string outputFile, string rdfFile, string tVersion)
         {
@@ -172,14 +173,13 @@ namespace GrouperBatchApi
             };
             if (rFile.fields == null)
                 return;
+            sb.Clear();
             foreach (ReportField field in rFile.fields.Where(t => !t.hidden))
             {
                 object value;
-                sb.Clear();
-                sb.Append(String.IsNullOrWhiteSpace(field.header) ? field.name : field.header).Append(",");
-                sb.Append(field.placeholder ? field.value : values.TryGetValue(field.name, out value) ? value : "");
-                sw.WriteLine(sb.ToString());
+                sb.Append(",").Append(field.placeholder ? field.value : values.TryGetValue(field.name, out value) ? value : "");
             }
+            sw.WriteLine(sb.Length > 0 ? sb.ToString(1, sb.Length - 1) : "");
         }
     }
 }
