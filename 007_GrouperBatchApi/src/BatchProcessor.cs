@@ -264,6 +264,8 @@ namespace GrouperBatchApi
                         Group();
                 }
                 Timed("Grouping", watch);
+                if (spells == 0 && _outputHeader && header != null)
+                    reports.Headers(header, pay, _inputHeader, _scheme, _rdf); // no spell wrote them
 
                 var versions = new DatabaseVersionManager(new[] { _plugin }, _dataDir);
                 reports.Summary(_packageVersion, versions.GetVersion(_plugin), episodes, episodeErrors, spells, spellErrors, DateTime.Now, start, _input, _output, _rdfFile, versions.GetPricingVersion(_plugin));

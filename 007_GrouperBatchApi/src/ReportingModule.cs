@@ -434,7 +434,7 @@ namespace GrouperBatchApi
                                             if (j != (payloadLength - 1) ||
                                                 mySchema.sortkey == null)
                                             {
-                                                if (!isfirst)
+                                                if (builder.Length > 0 || !isfirst)
                                                     builder.Append(",");
                                                 isfirst = false;
                                             }
