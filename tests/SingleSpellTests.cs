@@ -1,9 +1,14 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using GrouperAutocomplete;
+using GrouperDescriptions;
 using GrouperRdfMappings;
 using GrouperSchemaReader.Models;
+using GrouperSchemaReader.Tools;
 using Newtonsoft.Json.Linq;
+using SharedGUIResources.Viewmodels;
+using SingleSpellGUI.Controllers;
 using SingleSpellGUI.Services;
 using SingleSpellGUI.Viewmodels;
 using Xunit;
@@ -21,7 +26,7 @@ namespace GrouperTests
 
         private static SingleSpellFieldVM Field(string name, string value, FieldOwner section = FieldOwner.Episode, int index = -1)
         {
-            return new SingleSpellFieldVM { FieldName = name, Value = value, Section = section, Index = index };
+            return new SingleSpellFieldVM { FieldName = name, RdfName = "", Value = value, Section = section, Index = index };
         }
 
         /// <summary>An episode laid out as the screen builds it, sharing the spell Id.</summary>
@@ -52,6 +57,31 @@ namespace GrouperTests
             Assert.Equal(new[] { "UZ01Z", "A01Z", "UZ01Z" }, reply["Episodes"].Select(t => (string)t["HRG"]));
             Assert.Equal("Age", (string)reply["Episodes"][0]["Errors"].Single()["Field"]);
             Assert.Equal("Provider", (string)reply["Episodes"][2]["Errors"].Single()["Field"]);
+        }
+
+        [Fact]
+        public void SpacesAroundTheFirstEpisodesKeyAreNotInconsistentWithItself()
+        {
+            // A restored session with two spell outputs, so the controller checks the payload keys
+            // (PROCODET, SPELL) before grouping.
+            var spellId = Field("Id", "7", FieldOwner.Spell);
+            spellId.RdfName = "SPELL";
+            var episode = Episode(spellId, "1", " RX1 ", "40", "A011");
+            episode.InputFields[1].RdfName = "PROCODET";
+            var hrg = Field("HRG", "", FieldOwner.Spell);
+            var session = new SingleSpellSessionVM { CurrentDatabase = new DatabaseVM { Plugin = "DEMO", Algorithm = "SPELL" } };
+            session.InputSpellFields.Add(spellId);
+            session.SubProcesses.Add(episode);
+            session.OutputSpellFields.Add(hrg);
+            session.OutputSpellFields.Add(Field("Errors", "", FieldOwner.Spell));
+            var names = new[] { "DEMO" };
+            var controller = new SingleSpellControler(new SingleSpellVM { Session = session }, _plugins.Manager,
+                new RdfMapping(_plugins.Manager.ListPlugins(), LoadedPlugins.DataDir), new DescriptionManager(names, LoadedPlugins.DataDir),
+                new AutoCompleteManager(names, LoadedPlugins.DataDir), PluginManagerToSchemaDictionary.ReadSpellEpisodeSchema(_plugins.Manager), null);
+
+            controller.Initialised();
+            controller.UpdateGroup();
+            Assert.Equal("A01Z", hrg.Value);
         }
 
         [Fact]

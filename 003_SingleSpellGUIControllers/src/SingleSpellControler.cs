@@ -952,8 +952,8 @@ namespace SingleSpellGUI.Controllers
         /// <summary>
         /// Builds a JSON reply in the same shape the plugin returns, so the normal display code can
         /// show the failure. Only fields the mapping marks as sortable are checked. The first
-        /// episode's values are the reference: a blank required value gives "is blank", and a
-        /// trimmed value that differs gives "is inconsistent".
+        /// episode's trimmed values are the reference: a blank required value gives "is blank",
+        /// and a trimmed value that differs gives "is inconsistent".
         /// </summary>
         private bool FailBlankAndConsistencySpell(StringBuilder response,
             IEnumerable<SingleSpellFieldVM> inputSpell, IEnumerable<SingleEpisodeVM> inputEpisodes)
@@ -972,7 +972,7 @@ namespace SingleSpellGUI.Controllers
                 {
                     if (_mapping.IsFieldSortable(_model.Session.CurrentDatabase.Plugin, _model.Session.CurrentDatabase.Algorithm, field.RdfName, true))
                     {
-                        firstEpisodeFields[field.RdfName] = field.Value;
+                        firstEpisodeFields[field.RdfName] = field.Value.Trim();
                     }
                 }
             }

@@ -24,7 +24,8 @@ namespace GrouperCSharpAPI.DataFileReader
         }
 
         /// <summary>
-        /// Lines split on '\n' alone, and each decrypted byte becomes one char.
+        /// Lines split on '\n' alone, and each decrypted byte becomes one char. The first skip lines
+        /// are left out.
         /// </summary>
         public override IEnumerable<string> GetFileLines(string filePath, int skip = 0)
         {
@@ -46,15 +47,19 @@ namespace GrouperCSharpAPI.DataFileReader
                         }
                         else
                         {
-                            yield return currentLine.ToString();
+                            if (skip > 0)
+                                skip--;
+                            else
+                                yield return currentLine.ToString();
                             currentLine.Clear();
                         }
                     }
                 }
 
-                // The final line is always yielded, so a file ending in '\n' gives a trailing
-                // empty string.
-                yield return currentLine.ToString();
+                // The final line is yielded even when empty, so a file ending in '\n' gives a
+                // trailing empty string. Skipping past the end yields nothing.
+                if (skip <= 0)
+                    yield return currentLine.ToString();
             }
         }
     }
