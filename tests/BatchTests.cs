@@ -63,6 +63,19 @@ namespace GrouperTests
             Assert.False(new MergeSort(rdf).Sort(input, output, true, 2, new[] { new SortKey { name = "NONE", type = "alpha" } }, rdf, null, CancellationToken.None, false));
             Assert.False(new MergeSort(rdf).Sort(Write("empty.csv", ""), output, false, 2, keys, rdf, null, CancellationToken.None, false));
             Assert.False(new MergeSort(rdf).Sort(input, output, true, 2, keys, rdf, null, new CancellationToken(true), false));
+
+            // Cancelled while splitting or merging, the temporary files are still deleted.
+            foreach (string job in new[] { "Sort - Split", "Sort - Merge" })
+            {
+                var cancel = new CancellationTokenSource();
+                Assert.False(new MergeSort(rdf).Sort(input, output, true, 2, keys, rdf, (s, e) => { if (e.JobName == job && e.Processed > 2) cancel.Cancel(); }, cancel.Token, false));
+                Assert.Equal(new[] { output }, Directory.GetFiles(_dir, "out*"));
+            }
+
+            // A picture keeps the characters at A positions; merged chunks are not cleaned again.
+            var picture = LoadRdf("ID,Id,1\nKEY,Key,2,,,XA,\n");
+            Assert.True(new MergeSort(picture).Sort(Write("pic.csv", "1,xB\n2,xA\n"), output, false, 1, new[] { new SortKey { name = "KEY", type = "alpha" } }, picture, null, CancellationToken.None, false));
+            Assert.Equal(new[] { "2,A,1", "1,B,2" }, File.ReadAllLines(output));
         }
 
         [Fact]

@@ -299,7 +299,9 @@ namespace GrouperBatchApi
 
                     if (_cancellor.IsCancellationRequested)
                     {
-                        return false;
+                        // Leaves the loop so the temporary files are closed and deleted below.
+                        retval = false;
+                        break;
                     }
                     else
                     {
@@ -343,6 +345,9 @@ namespace GrouperBatchApi
             }
             else
             {
+                // A cancelled split leaves its temporary files unopened; they are deleted here.
+                foreach (var v in files)
+                    File.Delete(v.name);
                 retval = false;
             }
 
@@ -509,12 +514,13 @@ namespace GrouperBatchApi
         }
 
         /// <summary>
-        /// Temporary-file lines are parsed as sort items, and their trailing row-number field is
-        /// dropped from data and kept as the item's row. The rest is written to the output.
+        /// Temporary-file lines are parsed as sort items without cleaning them again, and their
+        /// trailing row-number field is dropped from data and kept as the item's row. The rest is
+        /// written to the output.
         /// </summary>
         private Sorting GetNextMergeItem(StreamReader sr)
         {
-            Sorting s = GetNextSortItem(sr);
+            Sorting s = GetNextSortItem(sr, false);
             if (s != null)
             {
                 string[] sx = CsvReader.SplitText(s.data, ',', '"', true).ToArray();
@@ -530,7 +536,7 @@ namespace GrouperBatchApi
         /// Returns null for an empty line or a line with too few fields for the highest key index.
         /// Callers treat null as a skipped record.
         /// </summary>
-        private Sorting GetNextSortItem(StreamReader sr)
+        private Sorting GetNextSortItem(StreamReader sr, bool clean = true)
         {
             Sorting ret = null;
 
@@ -545,7 +551,8 @@ namespace GrouperBatchApi
                     ret.data = line;
                     // Cleaning changes sa in place, so sort keys and the data written to the
                     // temporary file both use the trimmed and masked values.
-                    _rdf.CleanLine(sa);
+                    if (clean)
+                        _rdf.CleanLine(sa);
 
                     ret.fields = new List<SortItem>();
                     foreach (var s in sortKey)
