@@ -18,12 +18,12 @@ namespace GrouperTests
             Directory.Delete(_dir, true);
         }
 
-        private (int, string) Run(string args)
+        private (int, string) Run(string args, string exeDir = null)
         {
             File.WriteAllText(Path.Combine(_dir, "in.csv"), BatchTests.Input);
             File.WriteAllText(Path.Combine(_dir, "in.rdf"), BatchTests.Rdf);
             File.WriteAllText(Path.Combine(_dir, "short.rdf"), BatchTests.Rdf.Replace("AGE,Age,4\n", ""));
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(LoadedPlugins.Dir, "HRGGrouperc.exe") + "\" " + args.Replace("{dir}", _dir))
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(exeDir ?? LoadedPlugins.Dir, "HRGGrouperc.exe") + "\" " + args.Replace("{dir}", _dir))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -54,6 +54,21 @@ namespace GrouperTests
             Assert.Contains(message, output);
             Assert.Equal(code, exit);
             Assert.Equal(code <= 6, output.Contains("Command line parameters:"));
+        }
+
+        [Fact]
+        public void PluginsThatFailToLoadGiveTheUsageAndAFailure()
+        {
+            // The program without the Plugins folder beside it.
+            string bare = Directory.CreateDirectory(Path.Combine(_dir, "bare")).FullName;
+            foreach (string file in Directory.GetFiles(LoadedPlugins.Dir, "Grouper*.dll").Concat(Directory.GetFiles(LoadedPlugins.Dir, "*.exe*")))
+                File.Copy(file, Path.Combine(bare, Path.GetFileName(file)));
+            File.Copy(Path.Combine(LoadedPlugins.Dir, "Newtonsoft.Json.dll"), Path.Combine(bare, "Newtonsoft.Json.dll"));
+
+            var (exit, output) = Run("-i {dir}/in.csv -d {dir}/in.rdf -o {dir}/out.csv", bare);
+            Assert.Contains("plugins.txt please check installation.", output);
+            Assert.Contains("Command line parameters:", output);
+            Assert.Equal(7, exit);
         }
 
         [Fact]

@@ -31,8 +31,8 @@ namespace HRGGrouperc
 
         /// <summary>
         /// Exit codes: 0 success, 1 unknown switch, 2 bare parameter, 3 to 5 blank record
-        /// definition, input or output file, 6 unknown logic, 7 processing failed, 8 to 11 logic,
-        /// output, record definition or input file rejected.
+        /// definition, input or output file, 6 unknown logic, 7 processing failed (or the plugins
+        /// could not be loaded), 8 to 11 logic, output, record definition or input file rejected.
         /// </summary>
         public static int Main(string[] args)
         {		
@@ -101,8 +101,9 @@ namespace HRGGrouperc
 	            else
 	            {
 	                Console.WriteLine (DateTime.Now + ": " + (string.IsNullOrEmpty(pm.LastError) ? "" : pm.LastError));
-					// A failed plugin load ends in the usage text. The exit code is whatever the
-					// switches left, so it can be 0.
+					// A failed plugin load ends in the usage text and exits with 7 (processing
+					// failed), unless a switch error sets its own code.
+					result = 7;
 					runhelp=true;
 	            }
 			}
@@ -245,7 +246,7 @@ namespace HRGGrouperc
 						failed=true;
 					}
 				}
-				// Returns before the blank checks, so "-?" alone exits with 0.
+				// Returns before the blank checks, so "-?" alone exits with 0 once the plugins load.
 				if (runhelp)
 				{
 					Usage(allowedlogic);
