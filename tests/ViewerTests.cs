@@ -4,6 +4,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using GrouperCSharpAPI.DataFileReader;
 using GrouperRdfMappings;
 using GrouperSchemaReader.Tools;
 using SharedGUIResources.Controllers;
@@ -65,12 +66,14 @@ namespace GrouperTests
             Assert.Equal("PROCODET:1 SPELL:2 EPIORDER:3 AGE:4 DIAG_01:5 DIAG_02:6 DIAG_03:7 OPER_01:8 OPER_02:9 ADMIDATE:10",
                 string.Join(" ", model.Session.RdfFieldMapping.Select(t => t.FieldName + ":" + t.FieldNumber)));
 
-            // Mapped fields past the row's 8 columns are left out.
-            controller.LaunchSingleSpell(new InputFileLineVM { Columns = "P2,S2,2,42,A02,B02,C02,D02".Split(',') });
+            // Mapped fields past the row's 8 columns are left out; the single spell page splits the
+            // values as CsvReader does, and a value holding a comma stays one value.
+            var columns = new[] { "P2", "S2", "2", "42", "A02", "B02", "C02", "D0,2" };
+            controller.LaunchSingleSpell(new InputFileLineVM { Columns = columns });
             Assert.Equal(SharedGUIResources.Resources.Localisation.Strings.Single_Process_Name, shell.Name);
             Assert.Equal("SPELL", shell.Data["Rdf"]);
             Assert.Equal("PROCODET,SPELL,EPIORDER,AGE,DIAG_01,DIAG_02,DIAG_03,OPER_01", shell.Data["Fields"]);
-            Assert.Equal("P2,S2,2,42,A02,B02,C02,D02", shell.Data["Values"]);
+            Assert.Equal(columns, CsvReader.SplitText(shell.Data["Values"]));
         }
 
         [Fact]

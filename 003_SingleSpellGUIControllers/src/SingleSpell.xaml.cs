@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using GrouperAutocomplete;
 using GrouperCSharpAPI;
+using GrouperCSharpAPI.DataFileReader;
 using GrouperDescriptions;
 using GrouperRdfMappings;
 using GrouperSchemaReader.SpellEpisode;
@@ -64,7 +65,7 @@ namespace SingleSpellGUI
             if (datapack != null)
             {
                 session.CurrentDatabase = _model.Databases.FirstOrDefault(t => t.Algorithm == datapack["Rdf"]);
-                _controller.MagicPaste(datapack["Fields"].Split(','), datapack["Values"].Split(','));
+                _controller.MagicPaste(datapack["Fields"].Split(','), CsvReader.SplitText(datapack["Values"]).ToArray());
             }
             else if (!session.SubProcesses.Any())
             {

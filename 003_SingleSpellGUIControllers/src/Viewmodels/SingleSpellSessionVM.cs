@@ -83,8 +83,8 @@ namespace SingleSpellGUI.Viewmodels
         }
 
         /// <summary>
-        /// A row sent from the viewer ("Rdf": the algorithm, "Fields" and "Values": comma-joined),
-        /// pasted when the page loads.
+        /// A row sent from the viewer ("Rdf": the algorithm, "Fields" and "Values": comma-joined,
+        /// each value quoted), pasted when the page loads.
         /// </summary>
         public Dictionary<string, string> Datapack { get; set; }
     }

@@ -351,9 +351,9 @@ namespace ViewerGUI.Controller
 	        var data = new Dictionary<string, string>();
 	        data.Add("Rdf", _model.Session.CurrentDatabase.Algorithm);
 	        data.Add("Fields", String.Join(",", fields));
-	        // Values are joined with commas, so a column value holding a comma shifts every
-	        // following value against its field name.
-	        data.Add("Values", String.Join(",", values));
+	        // Each value is quoted, so a column value holding a comma stays one value when split
+	        // with CsvReader.SplitText (the reader already took the quotes out of the columns).
+	        data.Add("Values", String.Join(",", values.Select(t => "\"" + t + "\"")));
 
 	        _processesManager.CreateNewProcess(Strings.Single_Process_Name, data);
 	    }
