@@ -254,6 +254,11 @@ namespace ViewerGUI
                     _controller.SetDataFile(ofd.FileName);
                 }
             }
+            catch (Exception ex) when (!string.IsNullOrEmpty(ofd.FileName))
+            {
+                // A file was picked, so the dialog worked and loading the file failed
+                MessageBox.Show(ex.Message, "Unable to load file", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
             catch (Exception)
             {
                 // Retry on the system default location if the last used folder could not be opened

@@ -217,6 +217,7 @@ namespace ViewerGUI.Controller
 			}
 			catch (Exception)
 			{
+				MessageBox.Show("Unable to load file");
 			}
 
 	        // Without a database no mapping is built, so the header and record count are refreshed
@@ -376,7 +377,7 @@ namespace ViewerGUI.Controller
 	        // filters so they can be restored with the file.
 	        Application.Current.Dispatcher.InvokeAsync(() =>
 	        {
-	            if (_model.FilterInput == null)
+	            if (string.IsNullOrEmpty(_model.FilterInput))
 	            {
                     //Remove the filter if set
                     var filter = _reader.GetFilter().FirstOrDefault(t => t.ColumnIndex == _model.FilterColumn);
