@@ -76,11 +76,11 @@ namespace GrouperRdfMappings
                 foreach (var scheme in schemes)
                 {
                     // With exactMatch, the first fully valid scheme sets fit to 1000, and the
-                    // break only leaves the current plugin's schemes. Later plugins are still
-                    // scored, and one would replace it only with a fitness above 1000.
+                    // break only leaves the current plugin's schemes. Schemes of later plugins
+                    // are skipped once fit is 1000, so the first valid one is kept.
                     if (exactMatch)
                     {
-                        if (!IsRdfValidForAlgorithm(fieldNames, map.Key, scheme.name)) continue;
+                        if (fit >= 1000 || !IsRdfValidForAlgorithm(fieldNames, map.Key, scheme.name)) continue;
                         else
                         {
                             bestPlugin = map.Key;

@@ -91,9 +91,17 @@ namespace GrouperCSharpAPI
                             if (loadedDll.LoadGrouperDLL(dllPath.ToString(), pluginDataDir))
                             {
                                 // Keyed by the module's reported name, not its file name. A second
-                                // module reporting the same name makes Add throw, which the catch
-                                // turns into a false return.
-                                _list.Add(loadedDll.GetName(), loadedDll);
+                                // module reporting the same name makes Add throw; that module is
+                                // freed, and the catch below turns the throw into a false return.
+                                try
+                                {
+                                    _list.Add(loadedDll.GetName(), loadedDll);
+                                }
+                                catch
+                                {
+                                    loadedDll.Dispose();
+                                    throw;
+                                }
                             }
                             else
                             {

@@ -140,6 +140,8 @@ namespace GrouperCSharpAPI
                         return false;
                     }
 
+                    // The library is freed before the throw, so nothing stays loaded.
+                    Dispose();
                     throw new Exception("Plugin is not compatible with this version");
                 }
 

@@ -214,6 +214,21 @@ namespace SingleSpellGUI.Controllers
                         break;
                     }
                 case NotifyCollectionChangedAction.Remove:
+                        // The handlers come off, so an undone removal that adds the episode again
+                        // attaches them once.
+                        foreach (var episode in notifyCollectionChangedEventArgs.OldItems.Cast<SingleEpisodeVM>())
+                        {
+                            foreach (var field in episode.InputFields)
+                            {
+                                field.PropertyChanged -= DescriptionPropertyChanged;
+                                field.PropertyChanged -= InputOnPropertyChanged;
+                                field.PropertyValueChanged -= Input_PropertyValueChanged;
+                            }
+                            foreach (var field in episode.OutputEpisodeFields)
+                            {
+                                field.PropertyChanged -= DescriptionPropertyChanged;
+                            }
+                        }
                         _undoHistory.AddActionHistory("RemoveEpisode", notifyCollectionChangedEventArgs.OldItems.Cast<SingleEpisodeVM>().ToList());
                         break;
             }
@@ -1802,7 +1817,7 @@ namespace SingleSpellGUI.Controllers
                 outputFields.Append(System.Web.HttpUtility.HtmlEncode(field.Description));
                 if (field.FieldName.Equals("Errors"))
                 {
-                    outputFields.Append(field.ErrorMessage);
+                    outputFields.Append(System.Web.HttpUtility.HtmlEncode(field.ErrorMessage));
                 }
 
                 outputFields.Append("</td></tr>");

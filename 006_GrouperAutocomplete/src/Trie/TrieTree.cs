@@ -142,9 +142,12 @@ namespace GrouperAutocomplete.Trie
             var node = FindNode(partialString, caseSensitive);
             if (node != null)
             {
-                // The exact match is added without reducing maxReturn, so up to maxReturn + 1
-                // words can be returned.
-                if (node.CompletedWord) wordNodes.Enqueue(node);
+                // The exact match takes one of the maxReturn places.
+                if (node.CompletedWord)
+                {
+                    wordNodes.Enqueue(node);
+                    maxReturn--;
+                }
                 node.GetChildWordNodes(wordNodes, ref maxReturn);
             }
 
