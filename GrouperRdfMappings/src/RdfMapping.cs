@@ -32,14 +32,14 @@ namespace GrouperRdfMappings
         /// </summary>
         public bool IsRdfValidForAlgorithm(IList<string> fieldNames, string selectedPlugin, string selectedAlgorithm)
         {
-            bool missingField = true;
+            bool allFieldsPresent = true;
             foreach (var requiredField in GetRequiredFields(selectedPlugin, selectedAlgorithm).Where(requiredField => !requiredField.rdfIgnore))
             {
                 if (requiredField.array == null)
-                    missingField &= fieldNames.Any(t => t == requiredField.name);
-                else missingField &= fieldNames.Any(t => t == requiredField.name + "_01");
+                    allFieldsPresent &= fieldNames.Any(t => t == requiredField.name);
+                else allFieldsPresent &= fieldNames.Any(t => t == requiredField.name + "_01");
             }
-            return missingField;
+            return allFieldsPresent;
         }
 
         /// <summary>
@@ -119,9 +119,9 @@ namespace GrouperRdfMappings
         {
             if (_maps.ContainsKey(plugin))
             {
-                var schemeb = _maps[plugin].schemas.FirstOrDefault(t => t.name == algorithm);
-                if (schemeb != null)
-                    return (inputField ? schemeb.fields : schemeb.outputFields)
+                var scheme = _maps[plugin].schemas.FirstOrDefault(t => t.name == algorithm);
+                if (scheme != null)
+                    return (inputField ? scheme.fields : scheme.outputFields)
                         .FirstOrDefault(field => field.plugin != null && name == field.plugin.name && string.Equals(section, field.plugin.section, System.StringComparison.OrdinalIgnoreCase));
             }
             return null;
@@ -131,9 +131,9 @@ namespace GrouperRdfMappings
         {
             if (_maps.ContainsKey(plugin))
             {
-                var schemeb = _maps[plugin].schemas.FirstOrDefault(t => t.name == algorithm);
-                if (schemeb != null)
-                    foreach (var field in (inputField ? schemeb.fields : schemeb.outputFields))
+                var scheme = _maps[plugin].schemas.FirstOrDefault(t => t.name == algorithm);
+                if (scheme != null)
+                    foreach (var field in (inputField ? scheme.fields : scheme.outputFields))
                     {
                         // Array fields match any name that begins with the field name, so indexed
                         // columns resolve to their base field.
@@ -152,9 +152,9 @@ namespace GrouperRdfMappings
         {
             if (_maps.ContainsKey(plugin))
             {
-                var schemeb = _maps[plugin].schemas.FirstOrDefault(t => t.name == algorithm);
-                if (schemeb?.nonAlgorithmFields != null)
-                    foreach (var field in schemeb.nonAlgorithmFields)
+                var scheme = _maps[plugin].schemas.FirstOrDefault(t => t.name == algorithm);
+                if (scheme?.nonAlgorithmFields != null)
+                    foreach (var field in scheme.nonAlgorithmFields)
                         yield return field;
                 
             }
@@ -164,10 +164,10 @@ namespace GrouperRdfMappings
         {
             if (_maps.ContainsKey(plugin))
             {
-                var schemeb = _maps[plugin].schemas.FirstOrDefault(t => t.name == algorithm);
-                if (schemeb == null)
+                var scheme = _maps[plugin].schemas.FirstOrDefault(t => t.name == algorithm);
+                if (scheme == null)
                     yield break;
-                foreach (var field in schemeb.fields.Where(field => field.required))
+                foreach (var field in scheme.fields.Where(field => field.required))
                     yield return field;
             }
         }
@@ -176,10 +176,10 @@ namespace GrouperRdfMappings
         {
             if (_maps.ContainsKey(plugin))
             {
-                var schemeb = _maps[plugin].schemas.FirstOrDefault(t => t.name == algorithm);
-                if (schemeb == null)
+                var scheme = _maps[plugin].schemas.FirstOrDefault(t => t.name == algorithm);
+                if (scheme == null)
                     yield break;
-                foreach (var field in schemeb.fields)
+                foreach (var field in scheme.fields)
                     yield return field;
             }
         }
@@ -193,10 +193,10 @@ namespace GrouperRdfMappings
             var ret = false;
             if (_maps.ContainsKey(plugin))
             {
-                var schemeb = _maps[plugin].schemas.FirstOrDefault(t => t.name == algorithm);
-                if (schemeb?.sortkey != null)
+                var scheme = _maps[plugin].schemas.FirstOrDefault(t => t.name == algorithm);
+                if (scheme?.sortkey != null)
                 {
-                    foreach (var sortKey in schemeb.sortkey)
+                    foreach (var sortKey in scheme.sortkey)
                     {
                         if (sortKey.name == RDFName)
                         {

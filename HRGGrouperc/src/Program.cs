@@ -10,12 +10,15 @@ using System.Diagnostics;
 
 namespace HRGGrouperc
 {
-    public class Stuff
+    /// <summary>
+    /// What DoWork hands to BatchProcessor.Process.
+    /// </summary>
+    public class BatchJob
     {
         public PluginManager pm;
         public PluginManager.PluginElement pe;
         public CancellationToken ct;
-        public BatchGrouperConfig c;
+        public BatchGrouperConfig config;
         public BatchProcessor bp;
     }
 
@@ -25,8 +28,8 @@ namespace HRGGrouperc
 		static bool verbose = false;
         public static void DoWork(object data)
         {
-            Stuff s = (Stuff)data;
-            s.bp.Process (s.pm, s.pe, s.c, s.ct);
+            BatchJob job = (BatchJob)data;
+            job.bp.Process (job.pm, job.pe, job.config, job.ct);
         }
 
         /// <summary>
@@ -273,18 +276,16 @@ namespace HRGGrouperc
 					// A blank logic skips this check and is passed to setLogic as it is.
 					if (!String.IsNullOrEmpty(logic))
 					{
-						// Stays true only when logic matches none of the allowed names, and true
-						// is what raises the error.
-						bool found=true;
+						bool unknownLogic=true;
 						foreach(string l in allowedlogic)
 						{
 							if (l==logic)
 							{
-								found=false;
+								unknownLogic=false;
 								break;
 							}
 						}
-						if (found)
+						if (unknownLogic)
 						{
 							System.Console.WriteLine ("{1}: Error: Unknown grouping logic parameter ({0}) encountered.",(logic.Length==0 ? "blank" : logic),DateTime.Now);
                             result = 6;

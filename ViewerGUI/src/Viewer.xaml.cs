@@ -147,11 +147,11 @@ namespace ViewerGUI
             // header style.
             Style globalheaderstyle = null;
 
-            var test = FilePreviewView.FindResource(typeof (DataGridColumnHeader));
+            var headerResource = FilePreviewView.FindResource(typeof (DataGridColumnHeader));
 
-            if (test != null && test.GetType() == typeof (Style))
+            if (headerResource != null && headerResource.GetType() == typeof (Style))
             {
-                globalheaderstyle = (Style) test;
+                globalheaderstyle = (Style) headerResource;
             }
 
             // Grid column index i is the same index the controller uses for its filters.

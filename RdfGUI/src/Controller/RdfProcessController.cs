@@ -19,7 +19,7 @@ namespace RdfGUI.Controller {
 	public class RdfProcessController : IProcessController {
 		private readonly ObservableCollection<BaseProcessVM> _model;
 
-		private int _batchCount = 0;
+		private int _sessionCount = 0;
 		private GrouperCSharpAPI.PluginManager _plugins;
 		private GrouperRdfMappings.RdfMapping _mapping;
 		private Dictionary<string, GrouperSchemaReader.SpellEpisode.Schema> _schema;
@@ -45,7 +45,7 @@ namespace RdfGUI.Controller {
 		public BaseProcessVM Create() {
 			// Increment before formatting so the first session after a reset gets number 1, for
 			// example "name 1", "name 2".
-			RdfSessionVM rsvm = new RdfSessionVM() { Name = string.Format("{0} {1}", Strings.Rdf_Process_Name, ++_batchCount) };
+			RdfSessionVM rsvm = new RdfSessionVM() { Name = string.Format("{0} {1}", Strings.Rdf_Process_Name, ++_sessionCount) };
 			_model.Add(rsvm);
 			return rsvm;
 		}
@@ -55,7 +55,7 @@ namespace RdfGUI.Controller {
 		}
 
 		public BaseProcessVM Open(string filePath) {
-			RdfSessionVM rsvm = new RdfSessionVM() { Name = string.Format("{0} {1}", Strings.Rdf_Process_Name, ++_batchCount), CurrentRdf = new FileVM(filePath) };
+			RdfSessionVM rsvm = new RdfSessionVM() { Name = string.Format("{0} {1}", Strings.Rdf_Process_Name, ++_sessionCount), CurrentRdf = new FileVM(filePath) };
 			rsvm.CurrentRdf = new FileVM(filePath);
 
 
@@ -82,7 +82,7 @@ namespace RdfGUI.Controller {
 			// Numbering resets only when no session is open; closing a middle session leaves a gap
 			// instead of renumbering.
 			if (_model.Count() == 0) {
-				_batchCount = 0;
+				_sessionCount = 0;
 			}
 
 			return true;
@@ -91,7 +91,7 @@ namespace RdfGUI.Controller {
 		public bool CloseAll() {
 			_model.Clear();
 
-			_batchCount = 0;
+			_sessionCount = 0;
 			return true;
 		}
 

@@ -23,7 +23,7 @@ namespace ViewerGUI.Controller
     public class ViewerProcessController : IProcessController
     {
         private readonly ObservableCollection<BaseProcessVM> _model;
-	    private int _batchCount;
+	    private int _sessionCount;
 		private PluginManager _plugins;
 	    private IProcessesManager _processesManager;
 		private Dictionary<string, Schema> _pluginSchema;
@@ -39,12 +39,12 @@ namespace ViewerGUI.Controller
 	    {
 	        // Names run on from the last number and only restart when every session is closed, so
 	        // numbers can have gaps.
-	        var batch = new ViewerSessionVM
+	        var session = new ViewerSessionVM
 	        {
-	            Name = string.Format("{0} {1}", Strings.Viewer_Process, ++_batchCount)
+	            Name = string.Format("{0} {1}", Strings.Viewer_Process, ++_sessionCount)
 	        };
-            _model.Add(batch);
-	        return batch;
+            _model.Add(session);
+	        return session;
 	    }
 
 
@@ -55,18 +55,18 @@ namespace ViewerGUI.Controller
 
 	    public BaseProcessVM Open(string filePath)
 	    {
-	        var batch = new ViewerSessionVM
+	        var session = new ViewerSessionVM
 	        {
-	            Name = string.Format("{0} {1}", Strings.Viewer_Process, ++_batchCount)
+	            Name = string.Format("{0} {1}", Strings.Viewer_Process, ++_sessionCount)
 	        };
 
             // Only the session is set here; the file is loaded later when the viewer page
             // initialises.
-            batch.CurrentDataFile = new FileVM(filePath);
+            session.CurrentDataFile = new FileVM(filePath);
 	        if (Settings.Default.Input_History == null) Settings.Default.Input_History = new StringCollection();
 	        FileHistory.AddOrUpdateHistory(Settings.Default.Input_History, filePath);
-            _model.Add(batch);
-            return batch;
+            _model.Add(session);
+            return session;
         }
 
 	    public BaseProcessVM Open(Dictionary<string, string> datapack)
@@ -78,26 +78,26 @@ namespace ViewerGUI.Controller
 	    {
 	        _model.Remove(item);
 	        if(!_model.Any())
-	            _batchCount = 0;
+	            _sessionCount = 0;
 	        return true;
 	    }
 
         public bool CloseAll()
 	    {
 	        _model.Clear();
-	        _batchCount = 0;
+	        _sessionCount = 0;
 
             return true;
 	    }
 
 	    public Page SwitchTo(BaseProcessVM process, BaseSubProcessVM argument, BaseProcessVM switchingFrom)
 	    {
-	        var batch = process as ViewerSessionVM;
+	        var session = process as ViewerSessionVM;
 
 	        // Returns null for any process that is not a viewer session.
-	        if (batch != null)
+	        if (session != null)
 	        {
-	            return new Viewer(_processesManager, batch, _plugins, _pluginSchema, _rdfMapping);
+	            return new Viewer(_processesManager, session, _plugins, _pluginSchema, _rdfMapping);
 	        }
 	        return null;
 	    }
