@@ -86,7 +86,7 @@ namespace GrouperBatchApi
         SortKey[] sortKey;
 
         int maxSortCol = 0;
-        CancellationToken _cancellor;
+        CancellationToken _cancellationToken;
 
         BatchGrouperProgressArgs _argsP;
         ProgressHandler _progressHandler;
@@ -126,10 +126,8 @@ namespace GrouperBatchApi
         {
             _progressHandler = progressHandler;
             _argsP = new BatchGrouperProgressArgs();
-            _cancellor = cancellationToken;
+            _cancellationToken = cancellationToken;
             _stripHeader = stripHeader;
-
-            long Total = 0;
 
             bool retVal = true;
 
@@ -138,22 +136,18 @@ namespace GrouperBatchApi
 
             this.outputFile = output;
 
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
-
             // 2.  read input file - how many records
             try
             {
                 // This count includes the header line, so it is decremented below when hasheader
                 // is set. What is left then is the progress total for both phases.
                 inputRecords = GetNumInputRecords(input);
-                Total = inputRecords;
 
                 _argsP.JobName = "Sort - Split";
 
                 if (inputRecords > 0)
                 {
-                    using (StreamWriter sw2 = new StreamWriter(output))
+                    using (StreamWriter sw = new StreamWriter(output))
                     {
                         using (StreamReader sr = new StreamReader(input))
                         {
@@ -185,12 +179,12 @@ namespace GrouperBatchApi
                             {
                                 // The header must be consumed before Merge starts, or it would be
                                 // split and sorted as a data record.
-                                ProcessHeader(sr, sw2);
+                                ProcessHeader(sr, sw);
                                 inputRecords--;
                             }
 
                             _argsP.Total = inputRecords;
-                            retVal = Merge(sr, sw2);
+                            retVal = Merge(sr, sw);
                         }
                     }
                 }
@@ -232,8 +226,6 @@ namespace GrouperBatchApi
                 _argsP.JobName = "Sort - Merge";
                 _argsP.ProcessedPercentage = 0;
 
-                Stopwatch swMerge = new Stopwatch();
-                swMerge.Start();
                 // open file streams
                 for (int f = 0; f < files.Count; f++)
                 {
@@ -297,7 +289,7 @@ namespace GrouperBatchApi
                     
                     WriteMergedLine(sw, y);
 
-                    if (_cancellor.IsCancellationRequested)
+                    if (_cancellationToken.IsCancellationRequested)
                     {
                         // Leaves the loop so the temporary files are closed and deleted below.
                         retval = false;
@@ -309,7 +301,7 @@ namespace GrouperBatchApi
                         // Progress is reported each time the percentage rises by at least one
                         // point, and again on the last record. With a total of 200, that is every
                         // 2 records.
-                        double p = (((double)(100 * wrote)) / (double)_argsP.Total);
+                        double p = (double)(100 * wrote) / _argsP.Total;
 
                         if (p >= _argsP.ProcessedPercentage + 1 || wrote == _argsP.Total)
                         {
@@ -378,9 +370,6 @@ namespace GrouperBatchApi
 
             long curMem = 0;
 
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
-
             // Transaction at any one time
             List<Sorting> payload = new List<Sorting>();
 
@@ -407,13 +396,13 @@ namespace GrouperBatchApi
                         s.row = ++readLines;
                         payload.Add(s);
 
-                        if (_cancellor.IsCancellationRequested)
+                        if (_cancellationToken.IsCancellationRequested)
                         {
                             return false;
                         }
                         else
                         {
-                            double p = (((double)(100 * readLines)) / (double)_argsP.Total);
+                            double p = (double)(100 * readLines) / _argsP.Total;
                             if (p > _argsP.ProcessedPercentage + 1 || readLines == _argsP.Total)
                             {
                                 currentProc.Refresh();
@@ -469,9 +458,6 @@ namespace GrouperBatchApi
         /// </summary>
         private void WritePayload(List<Sorting> payload, List<MergeFile> files)
         {
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
-
             if (payload.Count > 0)
             {
                 // sort the payload
@@ -497,7 +483,7 @@ namespace GrouperBatchApi
                 // the third chunk is "out.csv.m2.csv".
                 mf.name = string.Format(this.outputFile + ".m{0}.csv", files.Count);
 
-                using (StreamWriter sw2 = new StreamWriter(mf.name))
+                using (StreamWriter sw = new StreamWriter(mf.name))
                 {
                     files.Add(mf);
                     foreach (var p in payload)
@@ -505,7 +491,7 @@ namespace GrouperBatchApi
                         // The cleaned fields are written with the input row number appended as the
                         // last field. GetNextMergeItem removes that field again when the file is
                         // read back.
-                        sw2.WriteLine("{0},{1}", String.Join(",", p.cleanedData), p.row);
+                        sw.WriteLine("{0},{1}", String.Join(",", p.cleanedData), p.row);
                     }
                 }
 
@@ -596,9 +582,6 @@ namespace GrouperBatchApi
         /// </summary>
         private long GetNumInputRecords(string input)
         {
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
-
             int iRecords = 0;
             using (StreamReader sr = new StreamReader(input))
             {
@@ -735,30 +718,30 @@ namespace GrouperBatchApi
                                 s = String.Format("{0}_{1:00}", t.name, i);
 
 
-                            RdfEntry z = new RdfEntry();
-                            z.Name = s;
-                            z.Description = s;
+                            RdfEntry entry = new RdfEntry();
+                            entry.Name = s;
+                            entry.Description = s;
                             // Schema entries have no column position, so CleanLine never applies
                             // them.
-                            z.Column = -1;
-                            z.Picture = "";
-                            z.Extract = "";
+                            entry.Column = -1;
+                            entry.Picture = "";
+                            entry.Extract = "";
 
-                            this.entries.Add(z.Name, z);
+                            this.entries.Add(entry.Name, entry);
 
                         }
                     }
                     else
                     {
-                        RdfEntry z = new RdfEntry();
-                        z.Name = t.name;
-                        z.Description = t.name;
-                        z.Column = -1;
-                        z.Picture = "";
-                        z.Extract = "";
+                        RdfEntry entry = new RdfEntry();
+                        entry.Name = t.name;
+                        entry.Description = t.name;
+                        entry.Column = -1;
+                        entry.Picture = "";
+                        entry.Extract = "";
 
-                        if ( !this.entries.ContainsKey(z.Name))
-                            this.entries.Add(z.Name, z);
+                        if ( !this.entries.ContainsKey(entry.Name))
+                            this.entries.Add(entry.Name, entry);
 
                     }
                 }
@@ -780,28 +763,28 @@ namespace GrouperBatchApi
                             else
                                 s = String.Format("{0}_{1:00}", t.name, i);
 
-                            RdfEntry z = new RdfEntry();
-                            z.Name = s;
-                            z.Description = s;
-                            z.Column = -1;
-                            z.Picture = "";
-                            z.Extract = "";
+                            RdfEntry entry = new RdfEntry();
+                            entry.Name = s;
+                            entry.Description = s;
+                            entry.Column = -1;
+                            entry.Picture = "";
+                            entry.Extract = "";
 
-                            this.entries.Add(z.Name, z);
+                            this.entries.Add(entry.Name, entry);
 
                         }
                     }
                     else
                     {
-                        RdfEntry z = new RdfEntry();
-                        z.Name = t.name;
-                        z.Description = t.name;
-                        z.Column = -1;
-                        z.Picture = "";
-                        z.Extract = "";
+                        RdfEntry entry = new RdfEntry();
+                        entry.Name = t.name;
+                        entry.Description = t.name;
+                        entry.Column = -1;
+                        entry.Picture = "";
+                        entry.Extract = "";
 
-                        if (!this.entries.ContainsKey(z.Name))
-                            this.entries.Add(z.Name, z);
+                        if (!this.entries.ContainsKey(entry.Name))
+                            this.entries.Add(entry.Name, entry);
                     }
                 }
             }
@@ -840,13 +823,13 @@ namespace GrouperBatchApi
                             s.Description = ss[1];
                             // An empty column field leaves the entry at -1, which means no
                             // position.
-                            int v1 = -1;
+                            int column = -1;
                             if (!String.IsNullOrEmpty(ss[2]))
                             {
-                                if (!Int32.TryParse(ss[2], out v1))
+                                if (!Int32.TryParse(ss[2], out column))
                                     v = false;
                             }
-                            s.Column = v1;
+                            s.Column = column;
 
                             if (ss.Length > 5)
                                 s.Picture = ss[5];

@@ -276,7 +276,7 @@ namespace GrouperBatchApi
                 {
                     // The decrypted lines are joined with "\n" to rebuild one JSON text. The
                     // original line endings do not matter to the parser.
-                    var lines = ((CsvReader)reader).GetFileLines(file, 0);
+                    var lines = reader.GetFileLines(file, 0);
 
                     string jsonString = string.Join("\n", lines);
 
@@ -325,8 +325,8 @@ namespace GrouperBatchApi
 
             bool ret = true;
 
-            string _outputfile = "";
-            StreamWriter _file = null;
+            string reportFileName = "";
+            StreamWriter reportWriter = null;
             // The summary file is created or truncated and locked with no sharing until all report
             // files are listed.
             using (var stream = new FileStream(outputFile, FileMode.Create, FileAccess.Write, FileShare.None))
@@ -343,18 +343,18 @@ namespace GrouperBatchApi
                         // Each report file is named after the output file plus the report name.
                         // For out.txt and report "Spells" this gives out_Spells.csv in the same
                         // folder. Two reports with the same name would truncate each other's file.
-                        _outputfile = Path.Combine(dir, fileName + "_" + report.name + ".csv");
+                        reportFileName = Path.Combine(dir, fileName + "_" + report.name + ".csv");
 
                         // These writers stay open after this method returns and are closed by
                         // Finalise or Cancel, not by the using block.
-                        _file = new StreamWriter(new FileStream(_outputfile, FileMode.Create, FileAccess.Write, FileShare.None));
+                        reportWriter = new StreamWriter(new FileStream(reportFileName, FileMode.Create, FileAccess.Write, FileShare.None));
 
-                        if (_file != null)
+                        if (reportWriter != null)
                         {
-                            files.Add(_file);
+                            files.Add(reportWriter);
                         }
 
-                        sw1.WriteLine("Output file: {0}", _outputfile);
+                        sw1.WriteLine("Output file: {0}", reportFileName);
                     }
 
                     sw1.Close();

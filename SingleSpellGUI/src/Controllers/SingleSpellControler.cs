@@ -579,8 +579,7 @@ namespace SingleSpellGUI.Controllers
                IList<Field> fields = _mapping.GetFields(_model.Session.CurrentDatabase.Plugin, _model.Session.CurrentDatabase.Algorithm).ToList();
                 for (var i = 0; i < fields.Count(); i++)
                 {
-                    var i1 = i;
-                    foreach (var field in _model.Session.CurrentEpisode.InputFields.Where(t => t.RdfName == fields[i1].name))
+                    foreach (var field in _model.Session.CurrentEpisode.InputFields.Where(t => t.RdfName == fields[i].name))
                     {
                         field.SortKey = i;
                     }
@@ -786,7 +785,7 @@ namespace SingleSpellGUI.Controllers
                         Value = field.DefaultValue,
                         Section = field.Owner,
                         SingleSpellNameOveride = mappingFieldDefinition != null ? mappingFieldDefinition.singleSpellNameOverride : null,
-                        ValueFormat = (SingleSpellFieldVM.Format)(field.IsDate ? 2 : (field.IsCurrency ? 1 : 0)),
+                        ValueFormat = field.IsDate ? SingleSpellFieldVM.Format.Date : (field.IsCurrency ? SingleSpellFieldVM.Format.Currency : SingleSpellFieldVM.Format.Text),
                         Required = field.Required && (field.RequiredLimit == GrouperFieldDefinition.LIMIT_UNLIMITED || index < field.RequiredLimit),
                         RdfName = mappingFieldDefinition != null ? mappingFieldDefinition.name : "",
                         AutoCompleteEnabled = mappingFieldDefinition == null || !mappingFieldDefinition.disableAutocomplete
@@ -808,7 +807,7 @@ namespace SingleSpellGUI.Controllers
                     SortKey = list.Count,
                     Section = field.Owner,
                     SingleSpellNameOveride = mappingFieldDefinition != null ? mappingFieldDefinition.singleSpellNameOverride : null,
-                    ValueFormat = (SingleSpellFieldVM.Format)(field.IsDate ? 2 : (field.IsCurrency ? 1 : 0)),
+                    ValueFormat = field.IsDate ? SingleSpellFieldVM.Format.Date : (field.IsCurrency ? SingleSpellFieldVM.Format.Currency : SingleSpellFieldVM.Format.Text),
                     Index = field.Type == "stringarray" ? 0 : -1,
                     RdfName = mappingFieldDefinition != null ? mappingFieldDefinition.name : "",
                     AutoCompleteEnabled = mappingFieldDefinition == null || !mappingFieldDefinition.disableAutocomplete
@@ -1162,7 +1161,7 @@ namespace SingleSpellGUI.Controllers
                 // Input flags are cleared before new errors are applied, so stale markers never
                 // survive a regroup. Only episode-section inputs are matched, and when an Index is
                 // given, only that slot is matched.
-                if (((IDictionary<string, JToken>)data).ContainsKey("Errors"))
+                if (data.ContainsKey("Errors"))
                 {
                     foreach (JToken error in data["Errors"])
                     {
@@ -1206,7 +1205,7 @@ namespace SingleSpellGUI.Controllers
         {
             try
             {
-                if (((IDictionary<string, JToken>)data).ContainsKey(field.FieldName))
+                if (data.ContainsKey(field.FieldName))
                 {
                     if (field.FieldName == "Errors")
                     {

@@ -396,7 +396,7 @@ namespace ViewerGUI.Controller
 
                 _model.Pagination.CurrentPage = 1;
                 _model.Pagination.TotalRecords = _reader.LineCount();
-                _model.Session.RestoreFilters = _reader.GetFilter().Select(t => t).ToList();
+                _model.Session.RestoreFilters = _reader.GetFilter().ToList();
                 LoadPageData();
                 UiChanged(this);
 
