@@ -106,8 +106,7 @@ namespace GrouperCSharpAPI
                         var funcVersionMnr  =
                             DllHost.LoadFunction<PluginVersionFunction>(_loadedDll, "CS_VersionMnr");
 
-                        var gNamePtr        = funcName();
-                        _GrouperName        = Marshal.PtrToStringAnsi(gNamePtr);
+                        _GrouperName        = Marshal.PtrToStringAnsi(funcName());
                         _VersionMjr         = funcVersionMjr();
                         _VersionMnr         = funcVersionMnr();
 
@@ -125,7 +124,7 @@ namespace GrouperCSharpAPI
                         // The module's data folder is the root joined with its reported name,
                         // ending in a separator plus an explicit NUL. For example, root "data" and
                         // name "X" give "data\X\" on Windows.
-                        var dataDir         = Path.Combine(DataDirRoot, _GrouperName) + @Path.DirectorySeparatorChar + "\0";
+                        var dataDir         = Path.Combine(DataDirRoot, _GrouperName) + Path.DirectorySeparatorChar + "\0";
 
                         // The name check short-circuits, so an empty name fails without calling
                         // prepare.

@@ -9,7 +9,6 @@ using SharedGUIResources.Viewmodels;
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
-using AboutVersionItem = About.Viewmodels.AboutVersionItem;
 
 namespace About.Controller {
    public class AboutProcessController : IProcessController {
